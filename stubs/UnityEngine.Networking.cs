@@ -53,8 +53,9 @@ public class NetworkBehaviour : MonoBehaviour
     // runs on the host's own objects and goes to every remote client
     protected void SendRPCInternal(NetworkWriter writer, int channelId, string rpcName)
     {
-        NetworkManager.Dispatch(writer.ToArray());
-        NetworkManager.SendToClients(writer.ToArray());
+        byte[] message = writer.ToArray();
+        NetworkManager.Dispatch(message);
+        NetworkManager.SendToClients(message);
     }
     public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
     public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
@@ -269,10 +270,11 @@ public static class NetworkManager
         NetworkReader reader = new NetworkReader(message);
         reader.ReadInt16();
         short type = reader.ReadInt16();
-        int hash = type == Command || type == Rpc ? (int)reader.ReadPackedUInt32() : 0;
+        bool call = type == Command || type == Rpc;
+        int hash = call ? (int)reader.ReadPackedUInt32() : 0;
         uint netId = reader.ReadNetworkId().Value;
         NetworkBehaviour behaviour = (type == Spawn ? Create(netId, reader.ReadBoolean()) : objects[netId]).GetComponent<NetworkBehaviour>();
-        if (type == Command || type == Rpc)
+        if (call)
         {
             NetworkBehaviour.Invoke(hash, behaviour, reader);
             return;

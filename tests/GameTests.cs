@@ -64,7 +64,7 @@ public class GameTests
         string screen = client.StandardOutput.ReadToEnd();
         Color theirs = Colour(NetworkManager.objects[2]);
         Assert.NotEqual(Color.red, theirs);
-        Assert.Contains($"players 2 |", screen);
+        Assert.Contains("players 2 |", screen);
         Assert.Contains($"car 1 remote {Color.red} bomb True", screen);
         Assert.Contains($"car 2 local {theirs} bomb True", screen);
     }
