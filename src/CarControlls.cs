@@ -32,7 +32,7 @@ public class CarControlls : MonoBehaviour
         }
 
         rb = GetComponent<Rigidbody>();
-        rb.centerOfMass = ComObject.transform.position;
+        rb.centerOfMass = ComObject.transform.localPosition;
 
     }
     public Color Color;
@@ -148,6 +148,8 @@ public class CarControlls : MonoBehaviour
         else
         {
             BombMultiplier = 1f;
+            Countdown = 0f;
+            CanGiveBomb = false;
         }
 
         if (LeftTrail && RightTrail)

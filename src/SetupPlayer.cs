@@ -39,7 +39,7 @@ public class SetupPlayer : NetworkBehaviour
         {
             Car.SetColor(CarColor);
         }
-        if(isServer)
+        if(isServer && isLocalPlayer)
         {
             CallCmdStartWithBomb();
         }

@@ -53,6 +53,7 @@ public class Transform : Component
 {
     public Vector3 position;
     public Quaternion rotation = Quaternion.identity;
+    public Vector3 localPosition => position; // no parents here: every object is a root
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 }

@@ -66,7 +66,7 @@ public class GameTests
         Assert.NotEqual(Color.red, theirs);
         Assert.Contains("players 2 |", screen);
         Assert.Contains($"car 1 remote {Color.red} bomb True", screen);
-        Assert.Contains($"car 2 local {theirs} bomb True", screen);
+        Assert.Contains($"car 2 local {theirs} bomb False", screen);
     }
 
     [Fact]
@@ -116,7 +116,6 @@ public class GameTests
     public void HolderCountsDownWithTwoPlayersAndIsPutBackAfter35Seconds()
     {
         GameObject car = Host(true);
-        Player(NetworkManager.objects[2]).NetworkHasBomb = false;
         car.transform.position = new Vector3(3f, 0.5f, 3f);
         Steps(49);
         Assert.Equal("1", GameObject.Find("CountDownT").GetComponent<Text>().text);
@@ -129,31 +128,37 @@ public class GameTests
     public void TouchingAHolderTakesTheBombOnlyOnceItHeldItASecond()
     {
         GameObject car = Host(true), theirs = NetworkManager.objects[2];
-        Player(theirs).NetworkHasBomb = false;
-        theirs.transform.position = new Vector3(7f, 0.5f, 0f);
-        Steps(1);
+        void Touch(int apart)
+        {
+            theirs.transform.position = new Vector3(12f, 0.5f, 0f);
+            Steps(apart);
+            theirs.transform.position = new Vector3(7f, 0.5f, 0f);
+            Steps(1);
+        }
+        Touch(0);
         Assert.True(Player(car).HasBomb);
-        theirs.transform.position = new Vector3(12f, 0.5f, 0f);
-        Steps(50);
-        theirs.transform.position = new Vector3(7f, 0.5f, 0f);
-        Steps(1);
+        Touch(50);
         Assert.True(Player(theirs).HasBomb && !Player(car).HasBomb);
         Assert.Equal(Color.red, Colour(theirs));
         Assert.NotEqual(Color.red, Colour(car));
         Assert.Equal(1f, Colour(car).a);
+        // taken back, it counts from zero and can't be passed on at once
+        Touch(50);
+        Assert.True(Player(car).HasBomb);
+        Assert.Equal("0.02", GameObject.Find("CountDownT").GetComponent<Text>().text);
     }
 
     [Fact]
     public void TakingTheBombFromNoCarOneselfOrACarWithoutItChangesNothing()
     {
         GameObject car = Host(true), theirs = NetworkManager.objects[2];
-        Player(theirs).NetworkHasBomb = false;
+        Player(theirs).NetworkOriginalColor = Color.red;
         Player(car).CmdTakeBomb(null);
         Player(car).CmdTakeBomb(car);
         Player(car).CmdTakeBomb(theirs);
         Assert.True(Player(car).HasBomb && !Player(theirs).HasBomb);
         Assert.Equal(Color.red, Colour(car));
-        Assert.Equal(Color.red, Colour(theirs));
+        Assert.Equal(new Color(), Colour(theirs));
     }
 
     [Fact]
