@@ -75,21 +75,21 @@ public class CarControlls : MonoBehaviour
             float SpeedTurnMagnitude = VelocityN / (MaxSpeed * 0.2f);
             SpeedTurnMagnitude = Mathf.Clamp(SpeedTurnMagnitude, 0, 1);
 
-            float ZeroToOneSpeedMagnitude = Mathf.Lerp(0, RotationSpeed, SpeedTurnMagnitude);
-            float tempVar;
+            float TurnSpeed = Mathf.Lerp(0, RotationSpeed, SpeedTurnMagnitude);
+            float TurnInput;
             if (CrossPlatformInputManager.GetAxisRaw("Horizontal") > 0)
             {
-                tempVar = CrossPlatformInputManager.GetAxisRaw("Horizontal") * 0.8f;
+                TurnInput = CrossPlatformInputManager.GetAxisRaw("Horizontal") * 0.8f;
             }
             else
             {
-                tempVar = CrossPlatformInputManager.GetAxisRaw("Horizontal");
+                TurnInput = CrossPlatformInputManager.GetAxisRaw("Horizontal");
             }
 
             if (CanDrive)
             {
                 rb.AddRelativeForce(Vector3.forward * CrossPlatformInputManager.GetAxisRaw("Vertical") * CarSpeed * BombMultiplier, ForceMode.Acceleration);
-                rb.AddRelativeTorque(Vector3.up * tempVar * ZeroToOneSpeedMagnitude, ForceMode.Acceleration);
+                rb.AddRelativeTorque(Vector3.up * TurnInput * TurnSpeed, ForceMode.Acceleration);
 
             }
         }
@@ -102,10 +102,10 @@ public class CarControlls : MonoBehaviour
     {
         if (collision.gameObject.GetComponent<SetupPlayer>())
         {
-            SetupPlayer tempA = collision.gameObject.GetComponent<SetupPlayer>();
-            if (tempA.HasBomb && collision.gameObject.GetComponent<CarControlls>().CanGiveBomb)
+            SetupPlayer OtherPlayer = collision.gameObject.GetComponent<SetupPlayer>();
+            if (OtherPlayer.HasBomb && collision.gameObject.GetComponent<CarControlls>().CanGiveBomb)
             {
-                Player.CallCmdTakeBomb(tempA.gameObject);
+                Player.CallCmdTakeBomb(OtherPlayer.gameObject);
             }
         }
         else
