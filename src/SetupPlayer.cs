@@ -53,8 +53,7 @@ public class SetupPlayer : NetworkBehaviour
         {
             return;
         }
-        SetupPlayer OtherPlayer;
-        OtherPlayer = OtherCar.GetComponent<SetupPlayer>();
+        SetupPlayer OtherPlayer = OtherCar.GetComponent<SetupPlayer>();
         if (OtherPlayer == null || OtherPlayer == this || !OtherPlayer.HasBomb)
         {
             return;
@@ -121,9 +120,7 @@ public class SetupPlayer : NetworkBehaviour
         [param: In]
         set
         {
-            uint dirtyBit = 2;
-
-            SetSyncVar(value, ref CarColor, dirtyBit);
+            SetSyncVar(value, ref CarColor, 2u);
         }
     }
     public Color NetworkOriginalColor
@@ -135,9 +132,7 @@ public class SetupPlayer : NetworkBehaviour
         [param: In]
         set
         {
-            uint dirtyBit = 4;
-
-            SetSyncVar(value, ref OriginalColor, dirtyBit);
+            SetSyncVar(value, ref OriginalColor, 4u);
         }
     }
     public bool NetworkHasBomb
@@ -149,9 +144,7 @@ public class SetupPlayer : NetworkBehaviour
         [param: In]
         set
         {
-            uint dirtyBit = 8;
-
-            SetSyncVar(value, ref HasBomb, dirtyBit);
+            SetSyncVar(value, ref HasBomb, 8u);
         }
     }
     protected static void InvokeCmdCmdTakeBomb(NetworkBehaviour obj, NetworkReader reader)
@@ -161,8 +154,7 @@ public class SetupPlayer : NetworkBehaviour
             Debug.LogError("Command CmdTakeBomb called on client.");
             return;
         }
-        SetupPlayer player = (SetupPlayer)obj;
-        player.CmdTakeBomb(reader.ReadGameObject());
+        ((SetupPlayer)obj).CmdTakeBomb(reader.ReadGameObject());
     }
     protected static void InvokeCmdCmdStartWithBomb(NetworkBehaviour obj, NetworkReader reader)
     {
@@ -388,20 +380,20 @@ public class SetupPlayer : NetworkBehaviour
             HasBomb = reader.ReadBoolean();
             return;
         }
-        int num = (int)reader.ReadPackedUInt32();
-        if ((num & 1) != 0)
+        uint dirtyBits = reader.ReadPackedUInt32();
+        if ((dirtyBits & 1) != 0)
         {
             playersConnected = (int)reader.ReadPackedUInt32();
         }
-        if ((num & 2) != 0)
+        if ((dirtyBits & 2) != 0)
         {
             CarColor = reader.ReadColor();
         }
-        if ((num & 4) != 0)
+        if ((dirtyBits & 4) != 0)
         {
             OriginalColor = reader.ReadColor();
         }
-        if ((num & 8) != 0)
+        if ((dirtyBits & 8) != 0)
         {
             HasBomb = reader.ReadBoolean();
         }
