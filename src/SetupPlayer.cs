@@ -277,16 +277,10 @@ public class SetupPlayer : NetworkBehaviour
     static int kRpcRpcUpdateColors = -1343076243;
     static SetupPlayer()
     {
-        
-        kCmdCmdTakeBomb = 491242695;
         RegisterCommandDelegate(typeof(SetupPlayer), kCmdCmdTakeBomb, InvokeCmdCmdTakeBomb);
-        kCmdCmdStartWithBomb = -1539824436;
         RegisterCommandDelegate(typeof(SetupPlayer), kCmdCmdStartWithBomb, InvokeCmdCmdStartWithBomb);
-        kCmdCmdColorChange = 511791925;
         RegisterCommandDelegate(typeof(SetupPlayer), kCmdCmdColorChange, InvokeCmdCmdColorChange);
-        kCmdCmdSetOriginalColor = 908194254;
         RegisterCommandDelegate(typeof(SetupPlayer), kCmdCmdSetOriginalColor, InvokeCmdCmdSetOriginalColor);
-        kRpcRpcUpdateColors = -1343076243;
         RegisterRpcDelegate(typeof(SetupPlayer), kRpcRpcUpdateColors, InvokeRpcRpcUpdateColors);
         NetworkCRC.RegisterBehaviour("SetupPlayer", 0);
     }
