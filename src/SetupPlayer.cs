@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -106,7 +105,7 @@ public class SetupPlayer : NetworkBehaviour
         {
             return playersConnected;
         }
-        [param: In] set
+        set
         {
             SetSyncVar(value, ref playersConnected, 1u);
         }
@@ -117,7 +116,6 @@ public class SetupPlayer : NetworkBehaviour
         {
             return CarColor;
         }
-        [param: In]
         set
         {
             SetSyncVar(value, ref CarColor, 2u);
@@ -129,7 +127,6 @@ public class SetupPlayer : NetworkBehaviour
         {
             return OriginalColor;
         }
-        [param: In]
         set
         {
             SetSyncVar(value, ref OriginalColor, 4u);
@@ -141,7 +138,6 @@ public class SetupPlayer : NetworkBehaviour
         {
             return HasBomb;
         }
-        [param: In]
         set
         {
             SetSyncVar(value, ref HasBomb, 8u);
